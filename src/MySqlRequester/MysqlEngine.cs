@@ -133,6 +133,10 @@ namespace MySqlRequester
 			if (left != null)
 				qs.Append(left);
 
+			//Замена полей класса на названия полей таблицы в сортировке, иное название остаётся как есть
+			q.Descending = fields.FirstOrDefault(f => f.Value == q.Descending).Key ?? q.Descending;
+			q.Order = fields.FirstOrDefault(f => f.Value == q.Order).Key ?? q.Order;
+
 			//Добавление отрицательного сортировка в запрос
 			if (q.Descending != "")
 				qs.Append($" ORDER BY {q.Descending} DESC");
