@@ -227,8 +227,6 @@ namespace MySqlRequester.Tests
 		[Fact]
 		public void Errors_RaiseGetErrorAndReturnEmpty()
 		{
-			Seed();
-
 			var q = Query();
 			q.And("Pages > 100");
 			Assert.Empty(_engine.Select<Book>(q));
