@@ -4,6 +4,7 @@ using MySql.Data.MySqlClient;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace MySqlRequester
 {
@@ -73,7 +74,7 @@ namespace MySqlRequester
 					{
 						var index = q.CondAnd[i].IndexOf(field.Value);
 						if (index == 0 || (index > 0 && q.CondAnd[i][index - 1] == '('))
-							q.CondAnd[i] = q.CondAnd[i].Replace(field.Value, field.Key);
+							q.CondAnd[i] = ReplaceWord(q.CondAnd[i], field.Value, field.Key);
 					}
 				}
 
@@ -86,7 +87,7 @@ namespace MySqlRequester
 					{
 						var index = q.CondOr[i].IndexOf(field.Value);
 						if (index == 0 || (index == 1 && q.CondOr[i][0] == '('))
-							q.CondOr[i] = q.CondOr[i].Replace(field.Value, field.Key);
+							q.CondOr[i] = ReplaceWord(q.CondOr[i], field.Value, field.Key);
 					}
 				}
 
@@ -164,7 +165,7 @@ namespace MySqlRequester
 			}
 
 			//Возвращение готового запроса
-			return qs.ToString().Replace("true", "1").Replace("false", "0");
+			return ReplaceWord(ReplaceWord(qs.ToString(), "true", "1"), "false", "0");
 		}
 
 		private string GetKey(Dictionary<string, string> dic, string value)
@@ -175,6 +176,14 @@ namespace MySqlRequester
 					return keyValuePair.Key;
 			}
 			return "";
+		}
+
+		/// <summary>
+		/// Заменяет слово целиком, кроме вхождений внутри строк в кавычках
+		/// </summary>
+		private static string ReplaceWord(string s, string word, string replacement)
+		{
+			return Regex.Replace(s, $@"'[^']*'|\b{Regex.Escape(word)}\b", m => m.Value[0] == '\'' ? m.Value : replacement);
 		}
 
 		public List<T> Select<T>(SqlQuery q = null)
@@ -283,7 +292,7 @@ namespace MySqlRequester
 			//Сборка условий запроса
 			var res = qs.Append(QueryString(q, out var fields)).ToString();
 
-			res = res.Replace("*", GetKey(fields, q.Fields[0]));
+			res = new Regex(@"\*").Replace(res, GetKey(fields, q.Fields[0]), 1);
 
 			try
 			{
@@ -297,7 +306,7 @@ namespace MySqlRequester
 					while (reader.Read())
 					{
 						object value = reader[0];
-						items.Add((T)value);
+						items.Add(value is DBNull ? default : (T)value);
 					}
 
 					reader.Close();
@@ -328,8 +337,11 @@ namespace MySqlRequester
 				var qs = new StringBuilder();
 				qs.Append($"SELECT COUNT(*) FROM {attr.GetName()}");
 
-				//Сборка условий запроса
+				//Сборка условий запроса, без ограничения выборки: считаются все записи по условиям
+				var taked = q.Taked;
+				q.Taked = 0;
 				var res = qs.Append(QueryString(q, out _)).ToString();
+				q.Taked = taked;
 
 				int result;
 				using (var con = new MySqlConnection(_connectionString))

@@ -23,6 +23,9 @@ namespace MySqlRequester.Tests
 
 		[SqlNames("is_read")]
 		public bool IsRead { get; set; }
+
+		[SqlNames("year_read")]
+		public int? YearRead { get; set; }
 	}
 
 	/// <summary>
@@ -41,9 +44,9 @@ namespace MySqlRequester.Tests
 		public MySqlEngineTests()
 		{
 			_engine.GetError += (sender, message) => _errors.Add(message);
-			Execute("CREATE TABLE IF NOT EXISTS test_books (id INT AUTO_INCREMENT PRIMARY KEY, " +
+			Execute("DROP TABLE IF EXISTS test_books; CREATE TABLE test_books (id INT AUTO_INCREMENT PRIMARY KEY, " +
 			        "book_title VARCHAR(100) NOT NULL, author VARCHAR(100) NULL, year INT NOT NULL, " +
-			        "is_read TINYINT(1) NOT NULL); TRUNCATE TABLE test_books");
+			        "is_read TINYINT(1) NOT NULL, year_read INT NULL)");
 		}
 
 		private static object Execute(string sql)
@@ -60,7 +63,7 @@ namespace MySqlRequester.Tests
 		{
 			_engine.Insert(new Book { Title = "Dune", Author = "Frank Herbert", Year = 1965, IsRead = true });
 			_engine.Insert(new Book { Title = "Solaris", Author = "Stanislaw Lem", Year = 1961 });
-			_engine.Insert(new Book { Title = "Hyperion", Year = 1989, IsRead = true });
+			_engine.Insert(new Book { Title = "Hyperion", Year = 1989, IsRead = true, YearRead = 1990 });
 		}
 
 		private List<string> Titles(SqlQuery q)
@@ -103,6 +106,7 @@ namespace MySqlRequester.Tests
 		public void Select_WithConditions()
 		{
 			Seed();
+			_engine.Insert(new Book { Title = "The Title: a true story", Year = 2001 });
 
 			var like = Query();
 			like.And("Title ~ 'un'");
@@ -116,8 +120,14 @@ namespace MySqlRequester.Tests
 			var or = Query();
 			or.Or("Year < 1962");
 			or.Or("Title = 'Dune'");
+			or.Or("YearRead = 1990");
 			or.OrderBy("Id");
-			Assert.Equal(new[] { "Dune", "Solaris" }, Titles(or));
+			Assert.Equal(new[] { "Dune", "Solaris", "Hyperion" }, Titles(or));
+
+			//Название свойства в строке и слово true в ней остаются как есть
+			var literal = Query();
+			literal.And("Title = 'The Title: a true story'");
+			Assert.Equal(new[] { "The Title: a true story" }, Titles(literal));
 
 			var both = Query();
 			both.And("IsRead = true");
@@ -184,6 +194,12 @@ namespace MySqlRequester.Tests
 			one.And("Year < 1970");
 			one.OrderBy("Year");
 			Assert.Equal(new[] { "Stanislaw Lem", "Frank Herbert" }, _engine.Select<string>(one));
+
+			//Умножение в условии и NULL в выбранном поле
+			var product = Query();
+			product.Field("Author");
+			product.And("Year * 2 > 3950");
+			Assert.Equal(new string[] { null }, _engine.Select<string>(product));
 			Assert.Empty(_errors);
 		}
 
@@ -197,6 +213,10 @@ namespace MySqlRequester.Tests
 
 			Assert.Equal(2, _engine.Count(q));
 			Assert.Equal(3, _engine.Count(Query()));
+
+			q.Skip(1);
+			q.Take(1);
+			Assert.Equal(2, _engine.Count(q));
 		}
 
 		[Fact]
