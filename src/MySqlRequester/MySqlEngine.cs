@@ -233,37 +233,37 @@ namespace MySqlRequester
 					while (reader.Read())
 					{
 						//Создание нового объекта
-						var tmp = q.Table.GetConstructors().FirstOrDefault().Invoke(null);
+						var item = q.Table.GetConstructors().FirstOrDefault().Invoke(null);
 
 						foreach (var field in fields.Keys)
 						{
 							object value = reader[field];
 							if (value.ToString() == "")
 								continue;
-							var classProperty = tmp.GetType().GetProperty(fields[field]);
+							var classProperty = item.GetType().GetProperty(fields[field]);
 
 							//В случае несовподении типов данных происходит их приведение
-							if (classProperty.GetValue(tmp) != null)
+							if (classProperty.GetValue(item) != null)
 							{
-								if (classProperty.GetValue(tmp).GetType() == typeof(bool) &&
+								if (classProperty.GetValue(item).GetType() == typeof(bool) &&
 								    value.GetType() == typeof(sbyte))
 								{
-									classProperty.SetValue(tmp, (sbyte)value == 1);
+									classProperty.SetValue(item, (sbyte)value == 1);
 									continue;
 								}
-								if (classProperty.GetValue(tmp).GetType() == typeof(Int32) &&
+								if (classProperty.GetValue(item).GetType() == typeof(Int32) &&
 								    value.GetType() == typeof(sbyte))
 								{
-									classProperty.SetValue(tmp, value);
+									classProperty.SetValue(item, value);
 									continue;
 								}
 							}
 
-							classProperty.SetValue(tmp, value);
+							classProperty.SetValue(item, value);
 						}
 
 						//Добавление данных в возвращаемый объект
-						items.Add((T)tmp);
+						items.Add((T)item);
 					}
 					reader.Close();
 					con.Close();
@@ -371,11 +371,11 @@ namespace MySqlRequester
 		{
 			try
 			{
-				var tables = obj.GetType().GetProperties();
+				var tableProperties = obj.GetType().GetProperties();
 				var fields = new Dictionary<string, string>();
 
 				//Получения названия полей и классификация их по именам полей в базе данных
-				foreach (var tableProperty in tables)
+				foreach (var tableProperty in tableProperties)
 				{
 					var attribute = (SqlNames)Attribute.GetCustomAttribute(tableProperty, typeof(SqlNames));
 					if (attribute != null)
@@ -436,11 +436,11 @@ namespace MySqlRequester
 		{
 			try
 			{
-				var tables = obj.GetType().GetProperties();
+				var tableProperties = obj.GetType().GetProperties();
 				var fields = new Dictionary<string, string>();
 
 				//Получения названия полей и классификация их по именам полей в базе данных
-				foreach (var tableProperty in tables)
+				foreach (var tableProperty in tableProperties)
 				{
 					var attribute = (SqlNames)Attribute.GetCustomAttribute(tableProperty, typeof(SqlNames));
 					if (attribute != null)
