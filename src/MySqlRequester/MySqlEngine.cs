@@ -63,7 +63,7 @@ namespace MySqlRequester
 				}
 			}
 
-			//Формирование правого условия запроса
+			//Формирование левого условия запроса
 			q.CondAnd = q.CondAnd.Distinct().ToList();
 
 			//Замена полей класса на названия полей таблицы в таблице
@@ -93,46 +93,46 @@ namespace MySqlRequester
 
 			var qs = new StringBuilder();
 
-			StringBuilder right = null;
-			if (q.CondAnd.Count > 0)
-			{
-				right = new StringBuilder();
-				right.Append("(");
-				foreach (var cond in q.CondAnd)
-				{
-					right.Append(cond);
-					if (q.CondAnd.Last() != cond)
-						right.Append(" AND ");
-				}
-				right.Append(")");
-			}
-
-			//Формирование левого условия запроса
 			StringBuilder left = null;
-			if (q.CondOr.Count > 0)
+			if (q.CondAnd.Count > 0)
 			{
 				left = new StringBuilder();
 				left.Append("(");
-				foreach (var cond in q.CondOr)
+				foreach (var cond in q.CondAnd)
 				{
 					left.Append(cond);
-					if (q.CondOr.Last() != cond)
-						left.Append(" OR ");
+					if (q.CondAnd.Last() != cond)
+						left.Append(" AND ");
 				}
 				left.Append(")");
 			}
 
-			//Добавление условий в запрос
-			if (right != null || left != null)
-				qs.Append(" WHERE ");
-			if (right != null)
+			//Формирование правого условия запроса
+			StringBuilder right = null;
+			if (q.CondOr.Count > 0)
 			{
-				qs.Append(right);
-				if (left != null)
+				right = new StringBuilder();
+				right.Append("(");
+				foreach (var cond in q.CondOr)
+				{
+					right.Append(cond);
+					if (q.CondOr.Last() != cond)
+						right.Append(" OR ");
+				}
+				right.Append(")");
+			}
+
+			//Добавление условий в запрос
+			if (left != null || right != null)
+				qs.Append(" WHERE ");
+			if (left != null)
+			{
+				qs.Append(left);
+				if (right != null)
 					qs.Append(" AND ");
 			}
-			if (left != null)
-				qs.Append(left);
+			if (right != null)
+				qs.Append(right);
 
 			//Замена полей класса на названия полей таблицы в сортировке, иное название остаётся как есть
 			q.Descending = fields.FirstOrDefault(f => f.Value == q.Descending).Key ?? q.Descending;
